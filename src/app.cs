@@ -122,7 +122,7 @@ internal static class SharedDataToken {
     /// <summary>
     /// Strips whitespace, BOM and zero-width spaces, in any mix, from both ends.
     /// </summary>
-    private static string TrimPaste(string value) { return (value ?? "").Trim().Trim('\uFEFF', '\u200B').Trim(); }
+    private static string TrimPaste(string value) { return Regex.Replace(value ?? "", @"\A[\s\uFEFF\u200B]+|[\s\uFEFF\u200B]+\z", ""); }
     internal static string Read(string fallback) {
         // A missing, unreadable, undecryptable or malformed file all give the fallback, and null
         // is turned into an empty string.

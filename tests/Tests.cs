@@ -109,7 +109,7 @@ public class TokenTests {
 
     [Fact]
     public void RequireStripsOneQuotePairAndExplainsErrors() {
-        foreach (string pasted in new[] { "'" + Token + "'", "`" + Token + "`", "“ " + Token + " ”" }) Assert.Equal(Token, SharedDataToken.Require(pasted));
+        foreach (string pasted in new[] { "'" + Token + "'", "`" + Token + "`", "“ " + Token + " ”", " \u200B \uFEFF" + Token, Token + "\uFEFF \u200B " }) Assert.Equal(Token, SharedDataToken.Require(pasted));
         Assert.StartsWith("请先填写", Assert.Throws<InvalidOperationException>(() => SharedDataToken.Require(" \"\" ")).Message);
         Assert.StartsWith("数据 Token 格式有误", Assert.Throws<InvalidOperationException>(() => SharedDataToken.Require("\"\"" + Token + "\"\"")).Message);
     }
