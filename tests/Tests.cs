@@ -25,9 +25,9 @@ public class ScheduleTests {
     [Fact]
     public void NextTakesTheFirstTimeAfterNow() {
         Assert.Equal(At(17, 6), CalendarSchedule.Next("06:00,14:00,20:00", Beijing2100));
-        DateTimeOffset two = new DateTimeOffset(2026, 12, 16, 6, 0, 0, TimeSpan.Zero);
-        Assert.Equal(At(16, 14), CalendarSchedule.Next("06:00,14:00,20:00", two, true));
-        Assert.Equal(At(16, 20), CalendarSchedule.Next("06:00,14:00,20:00", two));
+        DateTimeOffset fourteen = new DateTimeOffset(2026, 12, 16, 6, 0, 0, TimeSpan.Zero);
+        Assert.Equal(At(16, 14), CalendarSchedule.Next("06:00,14:00,20:00", fourteen, true));
+        Assert.Equal(At(16, 20), CalendarSchedule.Next("06:00,14:00,20:00", fourteen));
     }
 
     [Fact]
