@@ -140,8 +140,7 @@ internal static class SharedDataToken {
                 if (!locked) throw new IOException("无法保存数据 Token，请稍后重试");
                 Directory.CreateDirectory(DirectoryPath);
                 string temporary = TokenPath + ".new";
-                byte[] protectedBytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(token), null, DataProtectionScope.CurrentUser);
-                File.WriteAllBytes(temporary, protectedBytes);
+                File.WriteAllBytes(temporary, ProtectedData.Protect(Encoding.UTF8.GetBytes(token), null, DataProtectionScope.CurrentUser));
                 if (File.Exists(TokenPath)) File.Replace(temporary, TokenPath, null);
                 else File.Move(temporary, TokenPath);
             } finally { if (locked) mutex.ReleaseMutex(); }
